@@ -3,18 +3,51 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Timers;
+using Newtonsoft.Json.Linq;
+using Stubs;
 using Xunit;
 
 namespace TelsaZa.Tests
 {
-    // Service1 as the service host runs it.
+    // Service1 as the service host runs it; its poll goes to the SYF replacement and the Simphony stand-in of stubs/.
     public class ServiceTests
     {
+        const string SimphonyUrl = "http://127.0.0.1:18091/";
+        static readonly SyfServer Syf = new SyfServer(null);
+        static readonly SimphonyServer Simphony = new SimphonyServer();
         static readonly string LogPath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";
+
+        static ServiceTests()
+        {
+            Stubs.Program.Serve("http://127.0.0.1:18090/", Syf.Handle);
+            Stubs.Program.Serve(SimphonyUrl, Simphony.Handle);
+        }
 
         static object Call(Service1 service, string method, params object[] args)
         {
             return typeof(Service1).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
+        }
+
+        static JObject Request(string action, string body, string url = SimphonyUrl)
+        {
+            return new JObject
+            {
+                ["IDLocation"] = "1",
+                ["EmployeeID"] = "5",
+                ["SOAPAction"] = "http://micros-hosting.com/EGateway/" + action,
+                ["Url"] = url,
+                ["XmlBody"] = "<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body><" + action + " xmlns='http://micros-hosting.com/EGateway/'>" + body + "</" + action + "></soap:Body></soap:Envelope>",
+            };
+        }
+
+        // One tick of the service's timer, with the given requests queued and the given open checks held by SYF.
+        static JArray Poll(JArray openChecks, params JObject[] requests)
+        {
+            for (int i = 0; i < requests.Length; i++)
+                requests[i]["IDSimphonyApi"] = (i + 1).ToString();
+            Syf.Data = new JObject { ["Requests"] = new JArray(requests), ["OpenChecks"] = openChecks };
+            Call(new Service1(), "OnElapsedTime", null, null);
+            return (JArray)Syf.Data["Requests"];
         }
 
         [Fact]
@@ -52,6 +85,60 @@ namespace TelsaZa.Tests
             new Service1().WriteConfigFile("<first />");
             new Service1().WriteConfigFile("<second />");
             Assert.Equal(new[] { "<first />", "<second />" }, File.ReadAllLines(path));
+        }
+
+        [Fact]
+        public void TransportFailureIsWrittenBackAsError()
+        {
+            JArray requests = Poll(new JArray(), Request("PostTransactionEx", "", "http://127.0.0.1:18099/"));
+            Assert.True((bool)requests[0]["Progressed"]);
+            Assert.StartsWith("ERROR:", (string)requests[0]["writeSimphonyError"]);
+        }
+
+        [Fact]
+        public void ConfigurationInfoIsWrittenBackAsResponseOrError()
+        {
+            JArray requests = Poll(new JArray(),
+                Request("GetConfigurationInfo", "<ConfigurationInfoType>MenuItemDefinitions</ConfigurationInfoType>"),
+                Request("GetConfigurationInfo", "<ConfigurationInfoType>Taxes</ConfigurationInfoType>"));
+            Assert.StartsWith("<MenuItems><MenuItem ObjectNum=\"101\" Name=\"Margherita\" Price=\"7.50\" />", (string)requests[0]["writeSimphonyResponse"]);
+            Assert.Equal("Configuration info type Taxes not available", (string)requests[1]["writeSimphonyError"]);
+        }
+
+        [Fact]
+        public void OrdersAndAdditionsAreWrittenBackAsSuccessOrError()
+        {
+            Simphony.Checks.Clear();
+            JArray requests = Poll(new JArray(),
+                Request("PostTransactionEx", "<CheckRevenueCenterObjectNum>1</CheckRevenueCenterObjectNum><MiObjectNum>101</MiObjectNum>"),
+                Request("PostTransactionEx", "<CheckRevenueCenterObjectNum>1</CheckRevenueCenterObjectNum><MiObjectNum>999</MiObjectNum>"),
+                Request("AddToExistingCheckEx", "<CheckSeq>1</CheckSeq><MiObjectNum>202</MiObjectNum>"),
+                Request("AddToExistingCheckEx", "<CheckSeq>7</CheckSeq><MiObjectNum>202</MiObjectNum>"));
+            Assert.StartsWith("<soap:Envelopexmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body><PostTransactionExResponse", (string)requests[0]["writeSimphonyOrderSuccess"]);
+            Assert.Contains("<CheckNum>1001</CheckNum><CheckSeq>1</CheckSeq><TotalsTotalDue>7.50</TotalsTotalDue>", (string)requests[0]["writeSimphonyOrderSuccess"]);
+            Assert.Contains("<ErrorMessage>Menuitem999notfound</ErrorMessage>", (string)requests[1]["writeSimphonyOrderError"]);
+            Assert.Contains("<TotalsTotalDue>11.50</TotalsTotalDue>", (string)requests[2]["writeSimphonyOrderSuccess"]);
+            Assert.Contains("<ErrorMessage>Check7notfound</ErrorMessage>", (string)requests[3]["writeSimphonyOrderError"]);
+        }
+
+        [Fact]
+        public void OpenCheckSyncSavesNewAndChangedChecksClosesGoneOnesAndWritesErrors()
+        {
+            Simphony.Checks.Clear();
+            foreach (string n in new[] { "1", "2", "3" })
+                Simphony.Checks.Add(new SimphonyServer.Check { Seq = n, Num = "100" + n, RevenueCenter = "1", Employee = "5", Table = "4", LastServiceTime = "2026-12-11T12:0" + n + ":00", Items = { "102" } });
+            JArray held = new JArray(
+                new JObject { ["IDLocation"] = "1", ["CheckNum"] = "1001", ["CheckLastServiceTime"] = "2026-12-11T11:00:00" },
+                new JObject { ["IDLocation"] = "1", ["CheckNum"] = "1002", ["CheckLastServiceTime"] = "2026-12-11T12:02:00", ["CheckDetail"] = "sent before" },
+                new JObject { ["IDLocation"] = "1", ["CheckNum"] = "99", ["CheckLastServiceTime"] = "2026-12-01T20:00:00" });
+            JArray requests = Poll(held, Request("GetOpenChecksByRVC", "<RVCObjectNum>1</RVCObjectNum>"), Request("GetOpenChecksByRVC", "<RVCObjectNum>9</RVCObjectNum>"));
+            JToken[] checks = Syf.Data["OpenChecks"].OrderBy(c => (string)c["CheckNum"]).ToArray();
+            Assert.Equal(new[] { "1001", "1002", "1003" }, checks.Select(c => (string)c["CheckNum"]));
+            Assert.Equal("2026-12-11T12:01:00", (string)checks[0]["CheckLastServiceTime"]);
+            Assert.Equal("<Check Num='1001' Table='4' TotalDue='8.50'><MenuItem ObjectNum='102' Name='Diavola' Price='8.50' /></Check>", (string)checks[0]["CheckDetail"]);
+            Assert.Equal("sent before", (string)checks[1]["CheckDetail"]);
+            Assert.Equal(new[] { "3", "5", "8.50", "1" }, new[] { "CheckSeq", "EmployeeID", "CheckTotalDue", "CheckRevenueCenterObjectNum" }.Select(k => (string)checks[2][k]));
+            Assert.Contains("<ErrorMessage>Revenue center 9 not found</ErrorMessage>", (string)requests[1]["writeSimphonyOpenCheckError"]);
         }
     }
 }
