@@ -13,6 +13,8 @@ namespace TelsaZa.Tests
     public class ServiceTests
     {
         const string SimphonyUrl = "http://127.0.0.1:18091/";
+        // The same EGateway, failing every GetCheckDetail call.
+        const string FailingDetailUrl = "http://127.0.0.1:18092/";
         static readonly SyfServer Syf = new SyfServer(null);
         static readonly SimphonyServer Simphony = new SimphonyServer();
         static readonly string LogPath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";
@@ -21,6 +23,7 @@ namespace TelsaZa.Tests
         {
             Stubs.Program.Serve("http://127.0.0.1:18090/", Syf.Handle);
             Stubs.Program.Serve(SimphonyUrl, Simphony.Handle);
+            Stubs.Program.Serve(FailingDetailUrl, (action, body) => action.Contains("GetCheckDetail") ? throw new InvalidOperationException("down") : Simphony.Handle(action, body));
         }
 
         static object Call(Service1 service, string method, params object[] args)
@@ -131,14 +134,16 @@ namespace TelsaZa.Tests
                 new JObject { ["IDLocation"] = "1", ["CheckNum"] = "1001", ["CheckLastServiceTime"] = "2026-12-11T11:00:00" },
                 new JObject { ["IDLocation"] = "1", ["CheckNum"] = "1002", ["CheckLastServiceTime"] = "2026-12-11T12:02:00", ["CheckDetail"] = "sent before" },
                 new JObject { ["IDLocation"] = "1", ["CheckNum"] = "99", ["CheckLastServiceTime"] = "2026-12-01T20:00:00" });
-            JArray requests = Poll(held, Request("GetOpenChecksByRVC", "<RVCObjectNum>1</RVCObjectNum>"), Request("GetOpenChecksByRVC", "<RVCObjectNum>9</RVCObjectNum>"));
+            // A failed GetCheckDetail call skips that check and stops neither the sync nor the queue.
+            JArray requests = Poll(held, Request("GetOpenChecksByRVC", "<RVCObjectNum>1</RVCObjectNum>", FailingDetailUrl),
+                Request("GetOpenChecksByRVC", "<RVCObjectNum>1</RVCObjectNum>"), Request("GetOpenChecksByRVC", "<RVCObjectNum>9</RVCObjectNum>"));
             JToken[] checks = Syf.Data["OpenChecks"].OrderBy(c => (string)c["CheckNum"]).ToArray();
             Assert.Equal(new[] { "1001", "1002", "1003" }, checks.Select(c => (string)c["CheckNum"]));
             Assert.Equal("2026-12-11T12:01:00", (string)checks[0]["CheckLastServiceTime"]);
             Assert.Equal("<Check Num='1001' Table='4' TotalDue='8.50'><MenuItem ObjectNum='102' Name='Diavola' Price='8.50' /></Check>", (string)checks[0]["CheckDetail"]);
             Assert.Equal("sent before", (string)checks[1]["CheckDetail"]);
             Assert.Equal(new[] { "3", "5", "8.50", "1" }, new[] { "CheckSeq", "EmployeeID", "CheckTotalDue", "CheckRevenueCenterObjectNum" }.Select(k => (string)checks[2][k]));
-            Assert.Contains("<ErrorMessage>Revenue center 9 not found</ErrorMessage>", (string)requests[1]["writeSimphonyOpenCheckError"]);
+            Assert.Contains("<ErrorMessage>Revenue center 9 not found</ErrorMessage>", (string)requests[2]["writeSimphonyOpenCheckError"]);
         }
     }
 }

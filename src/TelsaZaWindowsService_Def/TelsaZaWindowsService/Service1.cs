@@ -405,6 +405,10 @@ namespace TelsaZa
 
                                     string XmlBody1 = "<soap:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><GetCheckDetail xmlns=\"http://micros-hosting.com/EGateway/\"><ppCheckDetailFilter><CheckNumber>" + System.Security.SecurityElement.Escape(CheckNum) + "</CheckNumber><CheckSeqNumber>" + System.Security.SecurityElement.Escape(CheckSeq) + "</CheckSeqNumber></ppCheckDetailFilter><ppCheckDetailResponse /></GetCheckDetail></soap:Body></soap:Envelope>";
                                     string soapResponse1 = SendSOAPRequest(Url, SOAPAction1, XmlBody1);
+                                    if (soapResponse1.StartsWith("ERROR"))
+                                    {
+                                        continue;
+                                    }
                                     XmlDocument xdoc1 = new XmlDocument();
                                     xdoc1.PreserveWhitespace = false;
                                     xdoc1.LoadXml(soapResponse1);
