@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Timers;
 using Newtonsoft.Json.Linq;
 using Stubs;
 using Xunit;
+using Timer = System.Timers.Timer;
 
 namespace TelsaZa.Tests
 {
@@ -15,13 +17,14 @@ namespace TelsaZa.Tests
         const string SimphonyUrl = "http://127.0.0.1:18091/";
         // The same EGateway, failing every GetCheckDetail call.
         const string FailingDetailUrl = "http://127.0.0.1:18092/";
+        static volatile int SyfDelay = 0;
         static readonly SyfServer Syf = new SyfServer(null);
         static readonly SimphonyServer Simphony = new SimphonyServer();
         static readonly string LogPath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";
 
         static ServiceTests()
         {
-            Stubs.Program.Serve("http://127.0.0.1:18090/", Syf.Handle);
+            Stubs.Program.Serve("http://127.0.0.1:18090/", (action, body) => { Thread.Sleep(SyfDelay); return Syf.Handle(action, body); });
             Stubs.Program.Serve(SimphonyUrl, Simphony.Handle);
             Stubs.Program.Serve(FailingDetailUrl, (action, body) => action.Contains("GetCheckDetail") ? throw new InvalidOperationException("down") : Simphony.Handle(action, body));
         }
@@ -66,6 +69,21 @@ namespace TelsaZa.Tests
             string[] log = File.ReadAllLines(LogPath);
             Assert.StartsWith("Service is started at ", log[log.Length - 2]);
             Assert.StartsWith("Service is stopped at ", log[log.Length - 1]);
+
+            // A tick that outlasts the interval is not overlapped by the next one: the queued order reaches Simphony once.
+            Poll(new JArray()); // a first tick, so its one-time start-up cost does not blur the timing below
+            Simphony.Checks.Clear();
+            JObject order = Request("PostTransactionEx", "<CheckRevenueCenterObjectNum>1</CheckRevenueCenterObjectNum><MiObjectNum>101</MiObjectNum>");
+            order["IDSimphonyApi"] = "1";
+            Syf.Data = new JObject { ["Requests"] = new JArray(order), ["OpenChecks"] = new JArray() };
+            SyfDelay = 300;
+            timer.Interval = 200;
+            timer.Start();
+            Thread.Sleep(500);
+            timer.Dispose();
+            Thread.Sleep(3500);
+            SyfDelay = 0;
+            Assert.Single(Simphony.Checks);
         }
 
         [Fact]

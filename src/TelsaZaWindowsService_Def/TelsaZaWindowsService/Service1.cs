@@ -24,8 +24,9 @@ namespace TelsaZa
         protected override void OnStart(string[] args)
         {
             WriteToFile("Service is started at " + DateTime.Now);
-            timer.Elapsed += new System.Timers.ElapsedEventHandler(this.OnElapsedTime);
+            timer.Elapsed += new System.Timers.ElapsedEventHandler((source, e) => { try { this.OnElapsedTime(source, e); } finally { timer.Enabled = true; } });
             timer.Interval = 30000; //number in miliseconds    
+            timer.AutoReset = false; // the next tick is armed when this one ends, so two never overlap
             timer.Enabled = true;
         }
         protected override void OnStop()
