@@ -39,8 +39,7 @@ namespace TelsaZa
             System.IO.StringWriter sw = new System.IO.StringWriter();
             XmlTextWriter tx = new XmlTextWriter(sw);
             myxml.WriteTo(tx);
-            string str = sw.ToString();
-            return str;
+            return sw.ToString();
         }
         public string SendSOAPRequest(string url, string soapAction, string XmlBody)
         {
@@ -276,9 +275,8 @@ namespace TelsaZa
                                             if (CheckNumSYF != "")
                                             {
                                                 int daChiudere = 0;
-                                                foreach (XmlNode currentApiCheckNum in CheckSummaryNode.ChildNodes)
+                                                foreach (XmlNode child in CheckSummaryNode.ChildNodes)
                                                 {
-                                                    XmlNode child = currentApiCheckNum;
                                                     string CheckNum = "";
                                                     foreach (XmlNode CheckDataNode in child.ChildNodes)
                                                     {
@@ -318,9 +316,8 @@ namespace TelsaZa
                                 }
                                 //FINE CLOSED SYF
                             }
-                            foreach (XmlNode currentApiCheckNum in CheckSummaryNode.ChildNodes)
+                            foreach (XmlNode child in CheckSummaryNode.ChildNodes)
                             {
-                                XmlNode child = currentApiCheckNum;
                                 string CheckEmployeeObjectNum = "";
                                 string CheckLastServiceTime = "";
                                 string CheckNum = "";
