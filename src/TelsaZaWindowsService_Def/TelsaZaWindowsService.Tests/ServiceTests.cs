@@ -46,12 +46,18 @@ namespace TelsaZa.Tests
             };
         }
 
-        // One tick of the service's timer, with the given requests queued and the given open checks held by SYF.
-        static JArray Poll(JArray openChecks, params JObject[] requests)
+        // Queues the given requests in SYF, which holds the given open checks.
+        static void Queue(JArray openChecks, params JObject[] requests)
         {
             for (int i = 0; i < requests.Length; i++)
                 requests[i]["IDSimphonyApi"] = (i + 1).ToString();
             Syf.Data = new JObject { ["Requests"] = new JArray(requests), ["OpenChecks"] = openChecks };
+        }
+
+        // One tick of the service's timer, with the given requests queued and the given open checks held by SYF.
+        static JArray Poll(JArray openChecks, params JObject[] requests)
+        {
+            Queue(openChecks, requests);
             Call(new Service1(), "OnElapsedTime", null, null);
             return (JArray)Syf.Data["Requests"];
         }
@@ -73,9 +79,7 @@ namespace TelsaZa.Tests
             // A tick that outlasts the interval is not overlapped by the next one: the queued order reaches Simphony once.
             Poll(new JArray()); // a first tick, so its one-time start-up cost does not blur the timing below
             Simphony.Checks.Clear();
-            JObject order = Request("PostTransactionEx", "<CheckRevenueCenterObjectNum>1</CheckRevenueCenterObjectNum><MiObjectNum>101</MiObjectNum>");
-            order["IDSimphonyApi"] = "1";
-            Syf.Data = new JObject { ["Requests"] = new JArray(order), ["OpenChecks"] = new JArray() };
+            Queue(new JArray(), Request("PostTransactionEx", "<CheckRevenueCenterObjectNum>1</CheckRevenueCenterObjectNum><MiObjectNum>101</MiObjectNum>"));
             SyfDelay = 300;
             timer.Interval = 200;
             timer.Start();
